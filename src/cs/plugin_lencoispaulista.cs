@@ -198,6 +198,7 @@ namespace plugins
 
             proxy_lencoispaulista.wsNotaFiscal p = new proxy_lencoispaulista.wsNotaFiscal();
             p.Url = url;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             string login = envio.Credenciais.Usuario;
             string senha = conv;
@@ -527,6 +528,7 @@ namespace plugins
             proxy_lencoispaulista.wsNotaFiscal p = new proxy_lencoispaulista.wsNotaFiscal();
             p.Url = url.Replace("op=GerarNotaFiscal", "op=CancelarNotaFiscal");
             Log.WriteLine("Url_Cancelamento:"+p.Url);
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             string login = envio.Credenciais.Usuario;
             string AmbienteExecucao = envio.Ambiente;
             string cnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;

@@ -24,10 +24,10 @@ namespace tests
         private readonly string origem = AppDomain.CurrentDomain.BaseDirectory;
         private readonly IPluginSolucao plugin = new plugin_lencoispaulista();
         private readonly string url;
+        private readonly string pasta = Path.Combine(Path.GetTempPath(), "nfse_" + Guid.NewGuid().ToString("N"));
 
         public TestesPlugin()
         {
-            string pasta = Path.Combine(Path.GetTempPath(), "nfse_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(pasta);
             File.Copy(Path.Combine(origem, "nfse_lencoispaulista.xsd"), Path.Combine(pasta, "nfse_lencoispaulista.xsd"));
             File.Copy(Path.Combine(origem, "integrador_nfse.xml"), Path.Combine(pasta, "integrador_nfse.xml"));
@@ -58,6 +58,7 @@ namespace tests
         public void Dispose()
         {
             Directory.SetCurrentDirectory(pastaAnterior);
+            Directory.Delete(pasta, true);
         }
 
         private T Le<T>(string arquivo)

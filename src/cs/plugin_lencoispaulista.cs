@@ -270,6 +270,7 @@ namespace plugins
                     string correcao = sr.ReadLine();
                     resposta = resposta + "<MensagemRetorno><Codigo>" + cod + "</Codigo><Mensagem>" + msg + "</Mensagem><Correcao>" + correcao + "</Correcao></MensagemRetorno>";
                 }
+                sr.Close();
 
                 resposta = resposta + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
 
@@ -281,6 +282,7 @@ namespace plugins
             string emissao = sr.ReadLine();
             string validacao = sr.ReadLine();
             string serieNumero = sr.ReadLine();
+            sr.Close();
             string[] partes = serieNumero.Split('.');
             string serie = partes[0];
             string numero = partes[1];
@@ -337,6 +339,7 @@ namespace plugins
                     string correcao = sr.ReadLine();
                     resposta = resposta + "<MensagemRetorno><Codigo>" + cod + "</Codigo><Mensagem>" + msg + "</Mensagem><Correcao>" + correcao + "</Correcao></MensagemRetorno>";
                 }
+                sr.Close();
 
                 resposta = resposta + "</ListaMensagemRetorno></ConsultarNfseRpsResposta>";
 
@@ -348,6 +351,7 @@ namespace plugins
             string emissao = sr.ReadLine();
             string validacao = sr.ReadLine();
             string serieNumero = sr.ReadLine();
+            sr.Close();
             string[] partes = serieNumero.Split('.');
             string serie = partes[0];
             string numero = partes[1];
@@ -391,6 +395,7 @@ namespace plugins
             string data = sr.ReadLine();
             string validacao = sr.ReadLine();
             string serieNumero = sr.ReadLine();
+            sr.Close();
             string[] partes = serieNumero.Split('.');
             string serie = partes[0];
             string numero = partes[1];
@@ -569,6 +574,7 @@ namespace plugins
             string emissao = sr.ReadLine();
             string validacao = sr.ReadLine();
             string serieNumero = sr.ReadLine();
+            sr.Close();
             serieNumero = serieNumero.Replace("PRO.", "");
 
             //buscando numero sequencial de PAS

@@ -233,9 +233,9 @@ namespace plugins
             }
 
             //parâmetro da consulta
-            int recebe = resposta.IndexOf("<Protocolo>") + 11;
-            int envia = resposta.IndexOf("</Protocolo>");
-            string prot = resposta.Substring(recebe, (envia - recebe));
+            int inicio = resposta.IndexOf("<Protocolo>") + 11;
+            int fim = resposta.IndexOf("</Protocolo>");
+            string prot = resposta.Substring(inicio, (fim - inicio));
             BeltaroConsultarLoteRpsEnvio e = new BeltaroConsultarLoteRpsEnvio();
             e.ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio();
             e.ConsultarLoteRpsEnvio.Prestador = new tcIdentificacaoPrestador();
@@ -320,10 +320,10 @@ namespace plugins
          public void BeltaroConsultarNfseRps(BeltaroConsultarNfseRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
             Log.WriteLine("plugin_lencoispaulista BeltaroConsultarNfseRps " + VERSAO);
-            int flag = System.Convert.ToInt32(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero.Trim());
+            int numeroRps = System.Convert.ToInt32(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero.Trim());
 
            
-            string chave = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie + "." + flag.ToString();
+            string chave = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie + "." + numeroRps.ToString();
 
             StreamReader sr = new StreamReader(CaminhoArquivo("lotes", chave));
             string compara = sr.ReadLine();
@@ -391,8 +391,8 @@ namespace plugins
             string chave = envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item + ".nfse." + envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial;
 
             StreamReader sr = new StreamReader(CaminhoArquivo("lotes", chave));
+            string nfse = sr.ReadLine();
             string emissao = sr.ReadLine();
-            string data = sr.ReadLine();
             string validacao = sr.ReadLine();
             string serieNumero = sr.ReadLine();
             sr.Close();
@@ -405,9 +405,9 @@ namespace plugins
                      + "<CompNfse>"
                      + "<Nfse>"
                      + "<InfNfse>"
-                     + "<Numero>" + emissao + "</Numero>"
+                     + "<Numero>" + nfse + "</Numero>"
                      + "<CodigoVerificacao>" + validacao + "</CodigoVerificacao>"
-                     + "<DataEmissao>" + FormataDataRetorno(data) + "</DataEmissao>"
+                     + "<DataEmissao>" + FormataDataRetorno(emissao) + "</DataEmissao>"
                      + "<DeclaracaoPrestacaoServico>"
                      + "<InfDeclaracaoPrestacaoServico>"
                      + "<Rps>"
@@ -416,7 +416,7 @@ namespace plugins
                      + "<Serie>" + serie + "</Serie>"
                      + "<Tipo>1</Tipo>"
                      + "</IdentificacaoRps>"
-                     + "<DataEmissao>" + FormataDataRetorno(data) + "</DataEmissao>"
+                     + "<DataEmissao>" + FormataDataRetorno(emissao) + "</DataEmissao>"
                      + " <Status>0</Status>"
                      + "</Rps>"
                      + "</InfDeclaracaoPrestacaoServico>"
@@ -705,19 +705,19 @@ namespace plugins
             {
                 Directory.CreateDirectory("lotes");
             }
-            int flag = System.Convert.ToInt32(envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero.Trim());
+            int numeroRps = System.Convert.ToInt32(envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero.Trim());
 
-            string rpsNumero = envio.LoteRps.CpfCnpj.Item + "." + envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + flag.ToString();
-            StreamWriter valida = new StreamWriter(CaminhoArquivo("lotes", rpsNumero));
+            string chaveRps = envio.LoteRps.CpfCnpj.Item + "." + envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + numeroRps.ToString();
+            StreamWriter arquivoRps = new StreamWriter(CaminhoArquivo("lotes", chaveRps));
             
-            string validaLote = envio.LoteRps.CpfCnpj.Item + "." + envio.LoteRps.NumeroLote;
-            StreamWriter valida2 = new StreamWriter(CaminhoArquivo("lotes", validaLote));
+            string chaveLote = envio.LoteRps.CpfCnpj.Item + "." + envio.LoteRps.NumeroLote;
+            StreamWriter arquivoLote = new StreamWriter(CaminhoArquivo("lotes", chaveLote));
             EnviarLoteRpsResposta r = new EnviarLoteRpsResposta();
             
             if (resp.Contains("Erros"))
             {
-                valida.WriteLine("ERRO." + doc.GetElementsByTagName("Erro").Count);
-                valida2.WriteLine("ERRO." + doc.GetElementsByTagName("Erro").Count);
+                arquivoRps.WriteLine("ERRO." + doc.GetElementsByTagName("Erro").Count);
+                arquivoLote.WriteLine("ERRO." + doc.GetElementsByTagName("Erro").Count);
                 r.Items = new object[doc.GetElementsByTagName("Erro").Count];
                 r.ItemsElementName = new ItemsChoiceType3[doc.GetElementsByTagName("Erro").Count];
 
@@ -742,12 +742,12 @@ namespace plugins
                         listaRetorno.MensagemRetorno[y].Mensagem = desc[i].InnerText;
                         listaRetorno.MensagemRetorno[y].Correcao = correc[i].InnerText;
                         r.Items[i] = listaRetorno;
-                        valida.WriteLine(listaRetorno.MensagemRetorno[y].Codigo);
-                        valida.WriteLine(listaRetorno.MensagemRetorno[y].Mensagem);
-                        valida.WriteLine(listaRetorno.MensagemRetorno[y].Correcao);
-                        valida2.WriteLine(listaRetorno.MensagemRetorno[y].Codigo);
-                        valida2.WriteLine(listaRetorno.MensagemRetorno[y].Mensagem);
-                        valida2.WriteLine(listaRetorno.MensagemRetorno[y].Correcao);
+                        arquivoRps.WriteLine(listaRetorno.MensagemRetorno[y].Codigo);
+                        arquivoRps.WriteLine(listaRetorno.MensagemRetorno[y].Mensagem);
+                        arquivoRps.WriteLine(listaRetorno.MensagemRetorno[y].Correcao);
+                        arquivoLote.WriteLine(listaRetorno.MensagemRetorno[y].Codigo);
+                        arquivoLote.WriteLine(listaRetorno.MensagemRetorno[y].Mensagem);
+                        arquivoLote.WriteLine(listaRetorno.MensagemRetorno[y].Correcao);
                     }
                 }
 
@@ -761,41 +761,41 @@ namespace plugins
                 r.ItemsElementName[1] = ItemsChoiceType3.DataRecebimento;
                 r.Items[1] = envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao;
                 r.ItemsElementName[2] = ItemsChoiceType3.Protocolo;
-                r.Items[2] = envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + flag;
+                r.Items[2] = envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + numeroRps;
 
                //incremento do PAS sequencial
                 int pasNovo = int.Parse(numeroPAS);
                 pasNovo = pasNovo + 1;
                 gravaPAS(envio.LoteRps.CpfCnpj.Item, pasNovo.ToString());
 
-                valida.WriteLine("OK");
-                valida2.WriteLine("OK");
+                arquivoRps.WriteLine("OK");
+                arquivoLote.WriteLine("OK");
 
                 XmlNodeList nfse = doc.GetElementsByTagName("Numero");            
                 XmlNodeList emissao = doc.GetElementsByTagName("EmissaoData");            
                 XmlNodeList validacao = doc.GetElementsByTagName("CodigoValidacao");
 
-                valida.WriteLine(nfse[1].InnerText);
-                valida.WriteLine(emissao[0].InnerText);
-                valida.WriteLine(validacao[0].InnerText);
-                valida.WriteLine(envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + flag);
+                arquivoRps.WriteLine(nfse[1].InnerText);
+                arquivoRps.WriteLine(emissao[0].InnerText);
+                arquivoRps.WriteLine(validacao[0].InnerText);
+                arquivoRps.WriteLine(envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + numeroRps);
 
-                valida2.WriteLine(nfse[1].InnerText);
-                valida2.WriteLine(emissao[0].InnerText);
-                valida2.WriteLine(validacao[0].InnerText);
-                valida2.WriteLine(envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + flag);
+                arquivoLote.WriteLine(nfse[1].InnerText);
+                arquivoLote.WriteLine(emissao[0].InnerText);
+                arquivoLote.WriteLine(validacao[0].InnerText);
+                arquivoLote.WriteLine(envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + numeroRps);
 
                 string chave = envio.LoteRps.CpfCnpj.Item + ".nfse." + nfse[1].InnerText;
-                StreamWriter valida3 = new StreamWriter(CaminhoArquivo("lotes", chave));
-                valida3.WriteLine(nfse[1].InnerText);
-                valida3.WriteLine(emissao[0].InnerText);
-                valida3.WriteLine(validacao[0].InnerText);
-                valida3.WriteLine(envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + flag);
-                valida3.Close();
+                StreamWriter arquivoNfse = new StreamWriter(CaminhoArquivo("lotes", chave));
+                arquivoNfse.WriteLine(nfse[1].InnerText);
+                arquivoNfse.WriteLine(emissao[0].InnerText);
+                arquivoNfse.WriteLine(validacao[0].InnerText);
+                arquivoNfse.WriteLine(envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + numeroRps);
+                arquivoNfse.Close();
                               
             }
-            valida.Close();
-            valida2.Close();
+            arquivoRps.Close();
+            arquivoLote.Close();
 
 
             return r;

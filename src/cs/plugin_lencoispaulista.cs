@@ -122,8 +122,7 @@ namespace plugins
 
          public static string buscaPASSequencial(string cnpj)
         {
-            int retorno = 0;
-            retorno = lePAS(cnpj);
+            int retorno = lePAS(cnpj);
             if (retorno == 0)
             {
                 criaArquivoPAS(cnpj);
@@ -201,9 +200,8 @@ namespace plugins
             System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             string login = envio.Credenciais.Usuario;
-            string senha = conv;
 
-            string resp = p.GerarNotaFiscal(ref login, ref chave, ref senha);
+            string resp = p.GerarNotaFiscal(ref login, ref chave, ref conv);
 
             Log.WriteLine("RESPOSTA\r\n" + resp);
 
@@ -453,7 +451,6 @@ namespace plugins
 
                     for (int y = 0; y < 1; y++)
                     {
-                        int cont = doc.GetElementsByTagName("Erro").Count;
                         ListaMensagemRetorno listaRetorno = new nfsetipos.ListaMensagemRetorno();
                         listaRetorno.MensagemRetorno = new tcMensagemRetorno[3];
                         listaRetorno.MensagemRetorno[y] = new tcMensagemRetorno();
@@ -538,9 +535,8 @@ namespace plugins
             string AmbienteExecucao = envio.Ambiente;
             string cnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             string chave = carregaChave(cnpj, AmbienteExecucao);
-            string senha = conv;
 
-            string resp = p.CancelarNotaFiscal(login, chave, senha);
+            string resp = p.CancelarNotaFiscal(login, chave, conv);
             
 
                 Log.WriteLine("RESPOSTA\r\n" + resp);
@@ -565,8 +561,7 @@ namespace plugins
 
         public nfse_cancelar.Nota ConverteCancelarNfseEnvio(BeltaroCancelarNfseEnvio orig,ref string numeroPAS)
         {
-            string numNota = "";
-            numNota = retornaNumeroNfse(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
+            string numNota = retornaNumeroNfse(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
 
             string chave = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item + ".nfse." + numNota;
             StreamReader sr = new StreamReader(CaminhoArquivo("lotes", chave));
@@ -647,11 +642,7 @@ namespace plugins
             xendTomador.Bairro = tomador.Endereco.Bairro;
             xendTomador.Municipio = tomador.Endereco.CodigoMunicipio.ToString();
             xnota.Tomador.Endereco = xendTomador;
-            nfse_lencoispaulista.NotaTomadorParticular nParticular = nfse_lencoispaulista.NotaTomadorParticular.Item0;
-
-            nParticular = (tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cnpj) ? nfse_lencoispaulista.NotaTomadorParticular.Item0 : nfse_lencoispaulista.NotaTomadorParticular.Item1;
-
-            xnota.Tomador.Particular = nParticular;
+            xnota.Tomador.Particular = (tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cnpj) ? nfse_lencoispaulista.NotaTomadorParticular.Item0 : nfse_lencoispaulista.NotaTomadorParticular.Item1;
 
             if (orig.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio != decl.Servico.CodigoMunicipio)
             {
@@ -734,7 +725,6 @@ namespace plugins
 
                     for (int y = 0; y < 1; y++)
                     {
-                        int cont = doc.GetElementsByTagName("Erro").Count;
                         ListaMensagemRetorno listaRetorno = new ListaMensagemRetorno();
                         listaRetorno.MensagemRetorno = new tcMensagemRetorno[3];
                         listaRetorno.MensagemRetorno[y] = new tcMensagemRetorno();
